@@ -25,6 +25,9 @@ using MelonLoader;
 using MelonLoader.Utils;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(Reacty.ReactyMod), "Reacty", Reacty.ReactyMod.Version, "DranoNor")]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace Reacty
 {
     public sealed class ReactyMod : MelonMod
