@@ -67,11 +67,18 @@ public static class Host
 
     public static Transform Gallery() => Resources.FindObjectsOfTypeAll<Canvas>().LastOrDefault()?.transform;
 
+    // Where a point of the open gallery, in panel units, is in the world.
+    public static Vector3 PanelPoint(Vector2 point)
+    {
+        var gallery = Gallery();
+        return gallery.position + gallery.rotation * new Vector3(point.x * gallery.localScale.x, point.y * gallery.localScale.y, 0);
+    }
+
     // Points the right hand at a point of the open gallery, from half a metre in front of it.
     public static void AimAt(Vector2 point)
     {
         var gallery = Gallery();
-        var target = gallery.position + gallery.rotation * new Vector3(point.x * gallery.localScale.x, point.y * gallery.localScale.y, 0);
+        var target = PanelPoint(point);
         Player.RightHand.transform.rotation = gallery.rotation;
         Player.RightHand.transform.position = target - gallery.rotation * new Vector3(0, .08f, .62f);
     }
@@ -91,5 +98,5 @@ public static class Host
         Resources.FindObjectsOfTypeAll<TextMeshProUGUI>().Where(text => text.transform.GetComponentInParent<Canvas>());
 
     public static string Label(Vector2 at) =>
-        Labels().FirstOrDefault(text => text.rectTransform.anchoredPosition.x == at.x && text.rectTransform.anchoredPosition.y == at.y)?.text;
+        Labels().FirstOrDefault(text => text.rectTransform.anchoredPosition.Equals(at))?.text;
 }

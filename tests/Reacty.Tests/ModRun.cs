@@ -18,7 +18,7 @@ namespace Reacty.Tests;
 public abstract class ModRun : IDisposable
 {
     protected readonly string UserData = Directory.CreateTempSubdirectory("reacty").FullName;
-    protected readonly MelonMod Mod;
+    protected MelonMod Mod;
     protected readonly UIRig Ui;
 
     protected ModRun()
