@@ -7,6 +7,7 @@ using LabFusion.Scene;
 using MelonLoader;
 using MelonLoader.Utils;
 using PhasePosePlayback;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -54,6 +55,7 @@ public abstract class ModRun : IDisposable
     public void Dispose()
     {
         Mod.OnDeinitializeMelon();
+        foreach (var wall in Resources.FindObjectsOfTypeAll<BoxCollider>()) UnityEngine.Object.Destroy(wall.gameObject);
         Directory.Delete(UserData, true);
     }
 }
