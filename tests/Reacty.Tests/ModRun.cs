@@ -31,6 +31,7 @@ public abstract class ModRun : IDisposable
         // Once-per-process notices start unshown for each test.
         typeof(ReactyMod).GetField("_welcomeShown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, false);
         CreatorNotice.Register(CreatorNotice.ShownKey, false);
+        CreatorNotice.Register(CreatorNotice.SimplePosesKey, false);
         Host.InstallPallet();
         Host.GiveRig();
         Ui = UIRig.Create();
