@@ -40,22 +40,22 @@ public static class Host
     // Stands the player at the origin, looking along +z.
     public static void GiveRig()
     {
-        var rig = Part<RigManager>("Rig", Vector3.zero);
-        rig.physicsRig = Part<PhysicsRig>("Physics rig", Vector3.zero);
-        rig.physicsRig.m_chest = Part<Transform>("Chest", new Vector3(0, 1.3f, 0));
+        var rig = new GameObject("Rig").AddComponent<RigManager>();
+        rig.physicsRig = new GameObject("Physics rig").AddComponent<PhysicsRig>();
+        rig.physicsRig.m_chest = Spot("Chest", new Vector3(0, 1.3f, 0));
         Player.RigManager = rig;
-        Player.Head = Part<Transform>("Head", new Vector3(0, 1.6f, 0));
-        Player.ControllerRig = Part<ControllerRig>("Controller rig", Vector3.zero);
+        Player.Head = Spot("Head", new Vector3(0, 1.6f, 0));
+        Player.ControllerRig = new GameObject("Controller rig").AddComponent<ControllerRig>();
         Player.ControllerRig.m_head = Player.Head;
-        Player.RightController = Part<BaseController>("Right controller", Vector3.zero);
-        Player.RightHand = Part<Hand>("Right hand", new Vector3(.2f, 1.2f, .3f));
+        Player.RightController = new GameObject("Right controller").AddComponent<BaseController>();
+        Player.RightHand = Spot("Right hand", new Vector3(.2f, 1.2f, .3f)).gameObject.AddComponent<Hand>();
     }
 
-    static T Part<T>(string name, Vector3 position) where T : Component, new()
+    static Transform Spot(string name, Vector3 position)
     {
-        var part = new GameObject(name);
-        part.transform.position = position;
-        return typeof(T) == typeof(Transform) ? (T)(Component)part.transform : part.AddComponent<T>();
+        var spot = new GameObject(name).transform;
+        spot.position = position;
+        return spot;
     }
 
     // Runs the frames of that many seconds, updating before the clock moves on.
@@ -94,7 +94,7 @@ public static class Host
     // Pulls the trigger on the control under a label, as a player reads it.
     public static void Pull(MelonMod mod, string label) => Pull(mod, Labels().First(text => text.text == label).rectTransform.anchoredPosition);
 
-    public static IEnumerable<TextMeshProUGUI> Labels() =>
+    static IEnumerable<TextMeshProUGUI> Labels() =>
         Resources.FindObjectsOfTypeAll<TextMeshProUGUI>().Where(text => text.transform.GetComponentInParent<Canvas>());
 
     public static string Label(Vector2 at) =>

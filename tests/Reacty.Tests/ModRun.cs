@@ -53,9 +53,16 @@ public abstract class ModRun : IDisposable
     protected string Status => Host.Label(Host.Status);
     protected IEnumerable<string> Messages => Notifier.Sent.Select(notification => notification.Message);
 
-    public void Dispose()
+    // Unloads the mod once; Dispose skips a mod that a test already unloaded.
+    protected void Unload()
     {
         Mod.OnDeinitializeMelon();
+        Mod = null;
+    }
+
+    public void Dispose()
+    {
+        Mod?.OnDeinitializeMelon();
         foreach (var wall in Resources.FindObjectsOfTypeAll<BoxCollider>()) UnityEngine.Object.Destroy(wall.gameObject);
         Directory.Delete(UserData, true);
     }

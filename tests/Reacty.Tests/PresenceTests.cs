@@ -42,7 +42,7 @@ public class PresenceTests : ModRun
         Host.Frames(Mod, 10);
         Assert.Single(Messages);
 
-        Mod.OnDeinitializeMelon();
+        Unload();
         Assert.Null(mine.GetMetadata(Presence));
         Assert.Null(mine.GetMetadata(Receipt));
         Assert.False(CreatorNotice.IsRegistered(CreatorNotice.ReactyKey));
@@ -65,7 +65,7 @@ public class PresenceTests : ModRun
         Host.Frames(Mod, 5);
         Assert.Equal(["(Fan) has been notified of your presence!", new string('x', 64) + " has been notified of your presence!"], Messages);
 
-        Mod.OnDeinitializeMelon();
+        Unload();
         Assert.Null(mine.GetMetadata(Challenge));
         Assert.Null(mine.GetMetadata(Presence));
     }

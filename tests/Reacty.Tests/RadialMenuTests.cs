@@ -70,7 +70,7 @@ public class RadialMenuTests : ModRun
         Assert.True(view.icon.gameObject.activeSelf);
 
         view.Render(MenuItem, PageItemView.SegmentType.Outer);
-        Mod.OnDeinitializeMelon();
+        Unload();
         Assert.True(view.icon.gameObject.activeSelf);
         Assert.Null(ReactyIcon());
         Assert.Empty(Ui.popUpMenu.radialPageView.m_HomePage.items);

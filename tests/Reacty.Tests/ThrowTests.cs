@@ -177,7 +177,7 @@ public class ThrowTests : ModRun
         OpenGallery();
         Host.Pull(Mod, Host.FirstTile);
         var live = LastProp();
-        Mod.OnDeinitializeMelon();
+        Unload();
         Assert.True(live.IsInPool);
         Assert.Empty(Cylinders());
     }
