@@ -79,12 +79,15 @@ internal sealed partial class NativeRadialIcon : IDisposable
 
     public void Dispose()
     {
-        // Clear the static only if it still points here, so an older instance can't unhook a newer
-        // one.
-        if (ReferenceEquals(_instance, this)) _instance = null;
-        // Removing by method leaves other patches on Render in place.
-        _harmony.Unpatch(_render, _prefix);
-        _harmony.Unpatch(_render, _postfix);
+        // The hooks are shared, so only the instance the static still points to clears it and
+        // unhooks; an older instance can't unhook a newer one.
+        if (ReferenceEquals(_instance, this))
+        {
+            _instance = null;
+            // Removing by method leaves other patches on Render in place.
+            _harmony.Unpatch(_render, _prefix);
+            _harmony.Unpatch(_render, _postfix);
+        }
         Clear();
     }
 }

@@ -75,4 +75,14 @@ public class RadialMenuTests : ModRun
         Assert.Null(ReactyIcon());
         Assert.Empty(Ui.popUpMenu.radialPageView.m_HomePage.items);
     }
+
+    [Fact]
+    public void DisposingAnOlderIconLeavesANewerOneHooked()
+    {
+        var item = MenuItem;
+        using var newer = new NativeRadialIcon(Mod.HarmonyInstance) { Item = item };
+        Unload();
+        Ui.popUpMenu.radialPageView.Views[(int)item.direction].Render(item, PageItemView.SegmentType.Outer);
+        Assert.True(ReactyIcon().gameObject.activeSelf);
+    }
 }
