@@ -127,8 +127,8 @@ namespace LabFusion.Entities
     {
         public ushort ID { get; } = id;
         public bool IsRegistered { get; internal set; } = true;
-        // Every entity here was spawned by the local player, who owns it.
-        public bool IsOwner => true;
+        // Every entity here was spawned by the local player, who owns it unless the server refuses.
+        public bool IsOwner { get; } = RPC.NetworkAssetSpawner.GrantsOwnership;
         internal Poolee Poolee { get; } = poolee;
     }
 }
@@ -153,6 +153,7 @@ namespace LabFusion.RPC
     {
         static readonly Dictionary<ushort, NetworkEntity> Entities = [];
         static ushort _lastId;
+        public static bool GrantsOwnership { get; set; } = true;
 
         public struct SpawnRequestInfo
         {

@@ -306,7 +306,8 @@ namespace Reacty
                     return false;
                 }
                 // The generation is captured now, and Reset increments it. A spawn callback that
-                // arrives after a level load, disconnect or unload is therefore never tracked.
+                // arrives after a level load, disconnect or unload is therefore never tracked, and
+                // its cylinder is released.
                 int generation = _downloadGeneration;
                 NetworkAssetSpawner.Spawn(new NetworkAssetSpawner.SpawnRequestInfo
                 {
@@ -316,7 +317,8 @@ namespace Reacty
                     SpawnEffect = false,
                     SpawnCallback = info =>
                     {
-                        if (_disposed || generation != _downloadGeneration || !NetworkInfo.HasServer) return;
+                        if (_disposed || generation != _downloadGeneration || !NetworkInfo.HasServer)
+                        { Discard(info.Spawned, info.Entity); return; }
                         Poolee pooled = info.Spawned ? info.Spawned.GetComponent<Poolee>() : null;
                         if (!pooled || info.Entity is null || !info.Entity.IsRegistered) return;
                         // The cylinder is tracked for 10 s and then removed by UpdateDownloads.
@@ -406,7 +408,8 @@ namespace Reacty
             float now = Time.unscaledTime;
             UpdateCreatorPresence(now);
             UpdateDownloads(now);
-            // Bumping the id makes a late spawn callback for the timed-out request a no-op.
+            // Bumping the id makes a late spawn callback for the timed-out request release its
+            // prop.
             if (_pending && now >= _requestDeadline)
             {
                 _pending = false;
@@ -515,7 +518,7 @@ namespace Reacty
                 Spawnable spawnable = new() { crateRef = reference };
                 bool networked = NetworkInfo.HasServer;
                 // Each launch gets a new id. A callback whose id no longer matches, because of a
-                // timeout, reset or newer launch, is ignored in CompleteLaunch.
+                // timeout, reset or newer launch, only has its prop released in CompleteLaunch.
                 int request = ++_requestId;
                 _pending = true;
                 // At most one throw every 1.2 s. A request with no callback within 6 s is timed
@@ -557,21 +560,28 @@ namespace Reacty
         {
             try
             {
-                if (_disposed || request != _requestId || !_pending) return;
+                if (_disposed || request != _requestId || !_pending) { Discard(root, entity); return; }
                 _pending = false;
                 Poolee poolee = root ? root.GetComponent<Poolee>() : null;
                 Rigidbody body = root ? root.GetComponent<Rigidbody>() : null;
-                if (!poolee || !body) { _panel?.Status("The reaction crate is incomplete."); return; }
+                if (!poolee || !body) { _panel?.Status("The reaction crate is incomplete."); Discard(root, entity); return; }
                 // In a lobby, a prop is kept and thrown only if this client owns its registered
-                // entity. Otherwise it is left as is.
+                // entity. Otherwise it is released.
                 if (networked && (entity is null || !entity.IsRegistered || !entity.IsOwner))
-                { _panel?.Status("Fusion did not grant prop ownership."); return; }
+                { _panel?.Status("Fusion did not grant prop ownership."); Discard(root, entity); return; }
                 // Entity id 0 marks a local spawn with no network entity.
                 _live.Add(new LiveReaction(poolee, poolee.ID, entity, entity != null ? entity.ID : (ushort)0, Time.unscaledTime + ReleaseAfter));
                 body.velocity = velocity;
                 ClosePanel();
             }
             catch (Exception ex) { LaunchError(request, ex); }
+        }
+        // A prop that is not kept is released at once, so it neither stays in the level nor
+        // escapes the active limit.
+        void Discard(GameObject root, NetworkEntity entity)
+        {
+            Poolee poolee = root ? root.GetComponent<Poolee>() : null;
+            if (poolee) TryRemove(new LiveReaction(poolee, poolee.ID, entity, entity != null ? entity.ID : (ushort)0, 0f));
         }
         void LaunchError(int request, Exception ex)
         {

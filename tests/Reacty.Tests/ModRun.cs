@@ -3,6 +3,7 @@ using BoneLib.Notifications;
 using Example;
 using Il2CppSLZ.Bonelab;
 using LabFusion.Network;
+using LabFusion.RPC;
 using LabFusion.Scene;
 using MelonLoader;
 using MelonLoader.Utils;
@@ -27,6 +28,7 @@ public abstract class ModRun : IDisposable
         MelonEnvironment.UserDataDirectory = UserData;
         if (NetworkInfo.HasServer) NetworkInfo.Disconnect();
         FusionSceneManager.Loading = false;
+        NetworkAssetSpawner.GrantsOwnership = true;
         Notifier.Sent.Clear();
         // Once-per-process notices start unshown for each test.
         typeof(ReactyMod).GetField("_welcomeShown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, false);

@@ -5,6 +5,7 @@ using Il2CppSLZ.Marrow.Warehouse;
 using LabFusion.Marrow.Extenders;
 using LabFusion.Network;
 using LabFusion.Player;
+using LabFusion.RPC;
 using LabFusion.Scene;
 using UnityEngine;
 using Xunit;
@@ -56,6 +57,13 @@ public class ThrowTests : ModRun
         Host.Frames(Mod, 7.7f);
         Assert.False(entity.IsRegistered);
         Assert.True(prop.IsInPool);
+
+        // A prop the server keeps for itself is despawned, not left in the level.
+        NetworkAssetSpawner.GrantsOwnership = false;
+        OpenGallery();
+        Host.Pull(Mod, Host.FirstTile);
+        Assert.Equal("Fusion did not grant prop ownership.", Status);
+        Assert.True(LastProp().IsInPool);
     }
 
     [Fact]
