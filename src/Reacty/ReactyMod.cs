@@ -23,6 +23,7 @@ using LabFusion.SDK.Metadata;
 using LabFusion.Utilities;
 using MelonLoader;
 using MelonLoader.Utils;
+using PhasePosePlayback;
 using UnityEngine;
 
 [assembly: MelonInfo(typeof(Reacty.ReactyMod), "Reacty", Reacty.ReactyMod.Version, "DranoNor")]
@@ -40,7 +41,7 @@ namespace Reacty
         ReactionGallery _gallery;
         NativeRadialIcon _radialIcon;
         ReactionPanel _panel;
-        readonly PhasePosePlayback.PresenceRules _creatorReadiness = new();
+        readonly PresenceRules _creatorReadiness = new();
         PlayerID _creditsLocalPlayer;
         float _nextCreditsCheck, _nextCreditsPublish;
         Page _nativeHomePage;
@@ -92,7 +93,7 @@ namespace Reacty
             if (now < _nextCreditsCheck) return;
             _nextCreditsCheck = now + .5f;
             // When this notice id is registered, this method does nothing at all.
-            if (PhasePosePlayback.CreatorNotice.IsRegistered("DranoNor.CreatorNotice.SimplePoses.v1")) return;
+            if (CreatorNotice.IsRegistered(CreatorNotice.SimplePosesKey)) return;
             if (!NetworkInfo.HasServer) return;
             try
             {
@@ -124,21 +125,21 @@ namespace Reacty
                     _nextCreditsPublish = now + 5f;
                     string presence = "1|" + Version;
                     NetworkMetadata metadata = LocalPlayer.Metadata.Metadata;
-                    if (metadata.GetMetadata("Reacty.Presence") != presence)
-                        metadata.TrySetMetadata("Reacty.Presence", presence);
+                    if (metadata.GetMetadata(CreatorNotice.ReactyPresence) != presence)
+                        metadata.TrySetMetadata(CreatorNotice.ReactyPresence, presence);
                     PublishDeveloperChallenge();
                 }
                 UpdatePendingPresenceReceipt(now);
-                bool localIsDeveloper = PhasePosePlayback.PresenceRules.IsDeveloper(localPlayer.Metadata.Username.GetValueOrEmpty());
+                bool localIsDeveloper = PresenceRules.IsDeveloper(localPlayer.Metadata.Username.GetValueOrEmpty());
                 // A non-developer stops scanning once the shown notice is registered.
-                if (!localIsDeveloper && PhasePosePlayback.CreatorNotice.IsRegistered("DranoNor.CreatorNotice.Shown.v1")) return;
+                if (!localIsDeveloper && CreatorNotice.IsRegistered(CreatorNotice.ShownKey)) return;
                 foreach (PlayerID id in PlayerIDManager.PlayerIDs)
                 {
                     if (id is null || id.IsMe || !id.IsValid || !id.Metadata.IsValid || id.Metadata.Loading.GetValue()) continue;
                     NetworkMetadata idMetadata = id.Metadata.Metadata;
                     // Either presence key makes a player eligible.
-                    if (!PhasePosePlayback.PresenceRules.Compatible(idMetadata.GetMetadata("Reacty.Presence")) &&
-                        !PhasePosePlayback.PresenceRules.Compatible(idMetadata.GetMetadata("SimplePoses.Presence"))) continue;
+                    if (!PresenceRules.Compatible(idMetadata.GetMetadata(CreatorNotice.ReactyPresence)) &&
+                        !PresenceRules.Compatible(idMetadata.GetMetadata("SimplePoses.Presence"))) continue;
                     if (!NetworkPlayerManager.TryGetPlayer(id.SmallID, out NetworkPlayer networkPlayer) || !networkPlayer.HasRig)
                         continue;
                     if (localIsDeveloper)
@@ -146,13 +147,13 @@ namespace Reacty
                         ObservePresenceReceipt(id);
                         continue;
                     }
-                    if (!PhasePosePlayback.PresenceRules.IsDeveloper(id.Metadata.Username.GetValueOrEmpty()))
+                    if (!PresenceRules.IsDeveloper(id.Metadata.Username.GetValueOrEmpty()))
                         continue;
                     // At most one creator notice is attempted per pass. The loop stops at the
                     // first eligible developer.
                     if (!_creatorReadiness.DeveloperDue(now, true, false))
                         break;
-                    if (!PhasePosePlayback.CreatorNotice.TryShow("Reacty", Notify, DisplayName)) break;
+                    if (!CreatorNotice.TryShow("Reacty", Notify, DisplayName)) break;
                     _creatorReadiness.MarkDeveloperShown();
                     PreparePresenceReceipt(id, now);
                     break;
@@ -174,13 +175,13 @@ namespace Reacty
 
         void RemoveCreatorPresence()
         {
-            PhasePosePlayback.CreatorNotice.Register("DranoNor.CreatorNotice.Reacty.v1", false);
+            CreatorNotice.Register(CreatorNotice.ReactyKey, false);
             if (!NetworkInfo.HasServer || !LocalPlayer.Metadata.IsValid) return;
             NetworkMetadata metadata = LocalPlayer.Metadata.Metadata;
-            metadata.TryRemoveMetadata("Reacty.Presence");
+            metadata.TryRemoveMetadata(CreatorNotice.ReactyPresence);
             // With that notice registered, the challenge and receipt keys are left in place and
             // only the presence key is removed.
-            if (PhasePosePlayback.CreatorNotice.IsRegistered("DranoNor.CreatorNotice.SimplePoses.v1")) return;
+            if (CreatorNotice.IsRegistered(CreatorNotice.SimplePosesKey)) return;
             metadata.TryRemoveMetadata(DeveloperChallengeKey);
             metadata.TryRemoveMetadata(DeveloperReceiptKey);
         }
@@ -346,7 +347,7 @@ namespace Reacty
             Hooking.OnLevelLoading += LevelLoading;
             MultiplayerHooking.OnDisconnected += Disconnected;
             MultiplayerHooking.OnPlayerJoined += QueueJoinDownload;
-            PhasePosePlayback.CreatorNotice.Register("DranoNor.CreatorNotice.Reacty.v1", true);
+            CreatorNotice.Register(CreatorNotice.ReactyKey, true);
         }
         void ScheduleMenuRegistration()
         {
@@ -660,7 +661,7 @@ namespace Reacty
             if (!LocalPlayer.Metadata.IsValid) return;
             NetworkMetadata metadata = LocalPlayer.Metadata.Metadata;
             // Only a developer publishes the challenge. Anyone else removes a leftover one.
-            if (PhasePosePlayback.PresenceRules.IsDeveloper(LocalPlayer.Metadata.Username.GetValueOrEmpty()))
+            if (PresenceRules.IsDeveloper(LocalPlayer.Metadata.Username.GetValueOrEmpty()))
             {
                 if (metadata.GetMetadata(DeveloperChallengeKey) != DeveloperChallenge)
                     metadata.TrySetMetadata(DeveloperChallengeKey, DeveloperChallenge);
@@ -690,7 +691,7 @@ namespace Reacty
             if (_receiptValue == null || now < _receiptRetryAt) return;
             PlayerID developer = _receiptDeveloper;
             if (!NetworkInfo.HasServer || developer is null || !developer.IsValid || !developer.Metadata.IsValid ||
-                !PhasePosePlayback.PresenceRules.IsDeveloper(developer.Metadata.Username.GetValueOrEmpty()) ||
+                !PresenceRules.IsDeveloper(developer.Metadata.Username.GetValueOrEmpty()) ||
                 developer.Metadata.Metadata.GetMetadata(DeveloperChallengeKey) != _receiptValue ||
                 !LocalPlayer.Metadata.IsValid || _receiptAttempts >= 3)
             {
@@ -706,7 +707,7 @@ namespace Reacty
         }
         void ObservePresenceReceipt(PlayerID id)
         {
-            if (!PhasePosePlayback.PresenceRules.IsDeveloper(LocalPlayer.Metadata.Username.GetValueOrEmpty()) ||
+            if (!PresenceRules.IsDeveloper(LocalPlayer.Metadata.Username.GetValueOrEmpty()) ||
                 string.IsNullOrEmpty(id.PlatformID) || _presenceReceiptNotices.Contains(id.PlatformID) ||
                 id.Metadata.Metadata.GetMetadata(DeveloperReceiptKey) != DeveloperChallenge) return;
             string name = id.Metadata.Nickname.GetValueOrEmpty();
