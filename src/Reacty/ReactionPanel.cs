@@ -86,13 +86,13 @@ internal sealed class ReactionPanel : IDisposable
             _heading = Text("", new Vector2(16, 240), new Vector2(318, 40), 24, Color.white, TextAlignmentOptions.Left);
 
             // Given category "All" so it is shown as Active when that view is selected.
-            AddButton(new Vector2(238, 240), new Vector2(96, 37), null, () => { SelectCategory("All"); }, "All");
+            AddButton(new Vector2(238, 240), new Vector2(96, 37), null, () => { SelectCategory(ReactionGallery.All); }, ReactionGallery.All);
             Icon("layout-grid", new Vector2(211, 240), 17, Muted);
             Text("All", new Vector2(253, 240), new Vector2(55, 37), 17, Color.white, TextAlignmentOptions.Left);
             AddButton(new Vector2(322, 240), new Vector2(44, 37), "x", close);
 
             float sidebarY = 185f;
-            AddCategory("Favorites", sidebarY);
+            AddCategory(ReactionGallery.Favorites, sidebarY);
             sidebarY -= 28f;
             // Each sidebar row steps down 28 units through the captured sidebarY.
             void Section(string title, string[] categories)
@@ -171,7 +171,7 @@ internal sealed class ReactionPanel : IDisposable
     private void AddCategory(string category, float y)
     {
         Vector2 center = new(-267, y);
-        bool favorites = category == "Favorites";
+        bool favorites = category == ReactionGallery.Favorites;
         AddButton(center, new Vector2(164, 25), null, () => SelectCategory(category), category);
         Icon(favorites ? "star" : "folder", center + new Vector2(-62, 0), 15, favorites ? Highlight : Muted);
         Text(category, center + new Vector2(12, 0), new Vector2(126, 25), 16, Color.white, TextAlignmentOptions.Left);
@@ -317,7 +317,7 @@ internal sealed class ReactionPanel : IDisposable
         }
         // In the Favorites view, unfavouriting changes the list, so the page is rebuilt.
         // Elsewhere, only the star is repainted.
-        if (_gallery.Category == "Favorites") ShowPage(); else PaintTile(_hoverTile, true, true);
+        if (_gallery.Category == ReactionGallery.Favorites) ShowPage(); else PaintTile(_hoverTile, true, true);
         return null;
     }
 
