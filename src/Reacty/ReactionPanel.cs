@@ -70,7 +70,7 @@ internal sealed class ReactionPanel : IDisposable
                     if (font) { _font = font; break; }
 
             Image("Panel", Vector2.zero, PanelSize, Ink);
-            Image("Accent", new Vector2(0, 270), new Vector2(732, 4), Highlight);
+            Image("Accent", new Vector2(0, 270), new Vector2(PanelSize.x, 4), Highlight);
             Image("Sidebar", new Vector2(-267, -16), new Vector2(173, 482), new Color(.053f, .076f, .12f));
             Image("Header divider", new Vector2(0, 207), new Vector2(704, 1), Surface);
             Image("Footer divider", new Vector2(98, -232), new Vector2(506, 1), Surface);
